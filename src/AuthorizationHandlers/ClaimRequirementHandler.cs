@@ -38,7 +38,7 @@ public class ClaimRequirementHandler : IAuthorizationHandler
         }
 
         // Other caller types are left untouched, so the other handlers decide their requirements.
-        if (httpContext.Type != Domain.Abstractions.Models.HttpContexts.HttpContextTypes.FirebaseUser)
+        if (httpContext.Type != Domain.Abstractions.Models.HttpContexts.HttpContextTypes.Token)
         {
             return;
         }

@@ -40,7 +40,7 @@ public class UserRequirementHandler : IAuthorizationHandler
         }
 
         // If the request is not with a basic authentication header we can not handle it in here
-        if (httpContext.Type != Domain.Abstractions.Models.HttpContexts.HttpContextTypes.BasicAuthUser)
+        if (httpContext.Type != Domain.Abstractions.Models.HttpContexts.HttpContextTypes.BasicAuth)
         {
             return;
         }

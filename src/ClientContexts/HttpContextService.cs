@@ -131,7 +131,7 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
             if (_httpContextAccessor.HttpContext is null)
             {
                 // Unknown calling context
-                return HttpContextTypes.Unknown;
+                return HttpContextTypes.None;
             }
 
             const string bearerPrefix = "bearer";
@@ -162,7 +162,7 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
                 return HttpContextTypes.ApiToken;
             }
 
-            return HttpContextTypes.Unknown;
+            return HttpContextTypes.None;
         }
 
         private string GetHttpContextRequestMethod()
@@ -259,9 +259,9 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
             switch (type)
             {
                 case HttpContextTypes.Token:
-                    // The Default provider has nothing to decode bearer tokens with, so a bearer
+                    // The None provider has nothing to decode bearer tokens with, so a bearer
                     // caller gets a null decoded token.
-                    if (_authenticationProviderService.Provider == Domain.Abstractions.Enums.AuthenticationProviders.Default)
+                    if (_authenticationProviderService.Provider == Domain.Abstractions.Enums.AuthenticationProviders.None)
                     {
                         return null;
                     }

@@ -15,7 +15,7 @@ public class MockedFirebaseAuthenticationService : IAuthenticationProviderServic
     private readonly EmailAddress _email = new EmailAddress("test.user@mail.example");
     private readonly Name _name = new Name("Test User");
 
-    public AuthenticationProviders Provider => AuthenticationProviders.FIREBASE;
+    public AuthenticationProviders Provider => AuthenticationProviders.Firebase;
 
     public Task<string> CreateCustomTokenAsync(
         string uuid)
@@ -39,7 +39,7 @@ public class MockedFirebaseAuthenticationService : IAuthenticationProviderServic
         CancellationToken cancellationToken)
     {
         var providerUserId = _providerUserId;
-        var provider = AuthenticationProviders.FIREBASE;
+        var provider = AuthenticationProviders.Firebase;
         // The Unix timestamp of now plus one day is wrapped as a TimeSpan from the epoch, so the
         // expiry is an absolute instant, not a duration of one day.
         var exp = TimeSpan.FromSeconds(DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds());

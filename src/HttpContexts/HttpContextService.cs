@@ -1,5 +1,6 @@
 using Weltetor.Wildcat.Authentication.Services;
 using Weltetor.Wildcat.Domain.Abstractions.Models.ApiTokens;
+using Weltetor.Wildcat.Domain.Abstractions.Models.ApiTokens.Dtos;
 using Weltetor.Wildcat.Domain.Abstractions.Models.HttpContexts;
 using Weltetor.Wildcat.Domain.Abstractions.Services.AuthenticationProviders;
 using Weltetor.Wildcat.Domain.Abstractions.Services.HttpContexts;

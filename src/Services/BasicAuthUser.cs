@@ -3,7 +3,7 @@ using System.Text;
 
 namespace Weltetor.Wildcat.Authentication.Services;
 
-public class BasicAuthUser : IBasicAuthUser
+public partial class BasicAuthUser : IBasicAuthUser
 {
     public BasicAuthUser(Guid id, string name, string userName, string password)
     {
@@ -26,7 +26,8 @@ public class BasicAuthUser : IBasicAuthUser
     public string? Password { get; set; }
 
     /// <summary>
-    /// All four fields must be set; an empty Guid counts as missing.
+    /// All four fields must be set; an empty Guid counts as missing. The None name marks a
+    /// rejected or unknown user.
     /// </summary>
     public static bool IsValidUser(BasicAuthUser? basicAuthUser)
     {
@@ -34,7 +35,8 @@ public class BasicAuthUser : IBasicAuthUser
             && basicAuthUser.Id != Guid.Empty
             && !string.IsNullOrEmpty(basicAuthUser.Name)
             && !string.IsNullOrEmpty(basicAuthUser.UserName)
-            && !string.IsNullOrEmpty(basicAuthUser.Password);
+            && !string.IsNullOrEmpty(basicAuthUser.Password)
+            && basicAuthUser.Name != None;
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace Weltetor.Wildcat.Authentication.Services
         /// <summary>
         /// Returns the user matching these credentials.
         /// </summary>
-        Task<BasicAuthUser> GetUserAsync(string user, string password, CancellationToken cancellationToken);
+        Task<BasicAuthUser> GetUserAsync(string user, string password, CancellationToken cancellationToken = default);
 
         Task<BasicAuthUser> GetUserByNameAsync(string name, CancellationToken cancellationToken);
 
