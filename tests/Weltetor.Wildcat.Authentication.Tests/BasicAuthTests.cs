@@ -51,6 +51,16 @@ public class BasicAuthTests
     }
 
     [Fact]
+    public async Task BasicAuthenticationServiceFindsUsersOfItsCollection()
+    {
+        var service = new BasicAuthenticationService(new[] { OtherUser, DefaultUser });
+
+        Assert.Same(OtherUser, await service.GetUserAsync("reporting", "reporting-password", default));
+        Assert.Null(await service.GetUserAsync("reporting", "default-password", default));
+        Assert.Same(DefaultUser, await service.GetDefaultUserAsync(default));
+    }
+
+    [Fact]
     public void AppSettingsServiceNeedsBasicCredentials()
     {
         Assert.Throws<ArgumentNullException>(() => new AppSettingsBasicAuthenticationService(Serilog.Core.Logger.None, Options.Create(new AuthenticationOptions())));

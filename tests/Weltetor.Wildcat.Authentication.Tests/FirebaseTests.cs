@@ -59,7 +59,7 @@ public class FirebaseTests : IClassFixture<WebApplicationFactory<Program>>
         return answer.GetProperty("idToken").GetString()!;
     }
 
-    private static async Task<IReadOnlyCollection<string>> ClaimsOfAsync(string uid) =>
+    private static async Task<HashSet<string>> ClaimsOfAsync(string uid) =>
         (await FirebaseAuth.DefaultInstance.GetUserAsync(uid)).CustomClaims.Keys.ToHashSet();
 
     [Fact]
