@@ -9,7 +9,7 @@ namespace Weltetor.Wildcat.Authentication.AuthorizationHandlers;
 
 /// <summary>
 /// Decides ClaimsRequirement for signed-in Firebase users, and passes every other pending
-/// requirement for them too.
+/// requirement for them too, except UserRequirement, which names a basic-auth user.
 /// </summary>
 public class ClaimRequirementHandler : IAuthorizationHandler
 {
@@ -60,7 +60,7 @@ public class ClaimRequirementHandler : IAuthorizationHandler
         // The lists are copied first because Succeed removes items from PendingRequirements while
         // we loop.
         var claimsRequirements = context.PendingRequirements.Where(i => i is ClaimsRequirement).Cast<ClaimsRequirement>().ToList();
-        var rest = context.PendingRequirements.Where(i => i is not ClaimsRequirement).ToList();
+        var rest = context.PendingRequirements.Where(i => i is not ClaimsRequirement and not UserRequirement).ToList();
 
         foreach (var requirement in claimsRequirements)
         {
@@ -85,8 +85,8 @@ public class ClaimRequirementHandler : IAuthorizationHandler
             }
         }
 
-        // For Firebase users, non-claim requirements (such as deny-anonymous) pass here without
-        // further checks.
+        // For Firebase users, the other requirements (such as deny-anonymous) pass here without
+        // further checks; a UserRequirement stays pending, so it is not met.
         foreach (var requirement in rest)
         {
             _logger.Verbose("Succeed, requirement {RequirementTypeName} is valid", requirement.GetType().Name);

@@ -9,7 +9,7 @@ namespace Weltetor.Wildcat.Authentication.AuthorizationHandlers;
 
 /// <summary>
 /// Decides UserRequirement for basic-auth callers and passes their other requirements, except
-/// anonymous access.
+/// anonymous access and ClaimsRequirement, which names a Firebase claim.
 /// </summary>
 public class UserRequirementHandler : IAuthorizationHandler
 {
@@ -47,7 +47,7 @@ public class UserRequirementHandler : IAuthorizationHandler
 
         // The lists are copied because Succeed changes PendingRequirements during the loops.
         var userRequirements = context.PendingRequirements.Where(i => i is UserRequirement).Cast<UserRequirement>().ToList();
-        var rest = context.PendingRequirements.Where(i => i is not UserRequirement).ToList();
+        var rest = context.PendingRequirements.Where(i => i is not UserRequirement and not ClaimsRequirement).ToList();
 
 
         foreach (var requirement in userRequirements)

@@ -119,15 +119,18 @@ public class FirebaseAuthenticationService:IAuthenticationProviderService
     public async Task UpdateUserAsync(string providerUserId, EmailAddress email, PersonalName name,
         bool? emailVerified = default)
     {
-        // EmailVerified is always sent, so omitting emailVerified resets the account to unverified
-        // rather than keeping its current state.
+        // EmailVerified is sent only when given, so omitting emailVerified keeps the account's
+        // current state.
         UserRecordArgs userRecord = new UserRecordArgs
         {
             Uid = providerUserId,
             Email = email.Email,
-            DisplayName = name.ToString(),
-            EmailVerified = emailVerified ?? false
+            DisplayName = name.ToString()
         };
+        if (emailVerified.HasValue)
+        {
+            userRecord.EmailVerified = emailVerified.Value;
+        }
 
         try
         {

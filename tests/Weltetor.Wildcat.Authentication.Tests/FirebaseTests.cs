@@ -76,6 +76,8 @@ public class FirebaseTests : IClassFixture<WebApplicationFactory<Program>>
         await _service.UpdateUserAsync(uid, newEmail, new PersonalName("Other", "Name"), true);
         var updated = await _service.GetUserByProviderUserIdAsync(uid);
         Assert.Equal((newEmail, "Other Name", true), (updated!.EmailAddress, updated.Name!.Value, updated.EmailVerified));
+        await _service.UpdateUserAsync(uid, newEmail, new PersonalName("Third", "Name"));
+        Assert.True((await _service.GetUserByProviderUserIdAsync(uid))!.EmailVerified);
 
         await _service.UpdateUserPasswordAsync(uid, new Password("password-2"));
         Assert.Equal(HttpStatusCode.OK, (await SignInAsync(newEmail, "password-2")).StatusCode);

@@ -98,6 +98,7 @@ public class HttpContextServiceTests
         Assert.True((await AuthorizeAsync(Handler("admin"), new ClaimsRequirement(Claims.TenantUser), new DenyAnonymousAuthorizationRequirement())).HasSucceeded);
         Assert.True((await AuthorizeAsync(Handler("superadmin"), new ClaimsRequirement(Claims.Customer))).HasSucceeded);
         Assert.True((await AuthorizeAsync(Handler("appuser"), new ClaimsRequirement(Claims.TenantUser))).HasFailed);
+        Assert.False((await AuthorizeAsync(Handler("superadmin"), new UserRequirement("DefaultUser"))).HasSucceeded);
     }
 
     [Fact]
@@ -108,6 +109,7 @@ public class HttpContextServiceTests
 
         Assert.True((await AuthorizeAsync(Handler("Authorization", "Basic " + BasicAuthTests.Encode("default:default-password")), requirement)).HasSucceeded);
         Assert.True((await AuthorizeAsync(Handler("Authorization", "Basic " + BasicAuthTests.Encode("reporting:reporting-password")), requirement)).HasFailed);
+        Assert.False((await AuthorizeAsync(Handler("Authorization", "Basic " + BasicAuthTests.Encode("default:default-password")), new ClaimsRequirement(Claims.TenantUser))).HasSucceeded);
         var undecided = await AuthorizeAsync(Handler("Authorization", "Bearer admin"), requirement);
         Assert.False(undecided.HasSucceeded || undecided.HasFailed);
     }

@@ -45,7 +45,7 @@ namespace Weltetor.Wildcat.Authentication.Services.PreOrder
             var hash = ComputeHash(payload, preOrderSecret);
             var encodedHash = Base64UrlEncoder.Encode(hash);
                    
-            return signiture.Equals(encodedHash);
+            return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(signiture), Encoding.UTF8.GetBytes(encodedHash));
         }
 
         /// <summary>

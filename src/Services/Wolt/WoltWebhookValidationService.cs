@@ -23,7 +23,7 @@ public class WoltWebhookValidationService
         var authHandler = new JwtSecurityTokenHandler();
 
         // The HMAC object only carries the UTF-8 key bytes into the signing key.
-        var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secretKey));
+        using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secretKey));
 
         var validationParameters = new TokenValidationParameters()
         {

@@ -1,6 +1,8 @@
 using System;
 using System.Net.Http.Headers;
 using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Encodings.Web;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authentication;
@@ -68,8 +70,8 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.Lockers.Penguin
             }
 
             // Only the parameter is compared, so any scheme word before the token is accepted. The
-            // comparison is ordinal and case-sensitive.
-            if (headerValue.Parameter == _bearerToken)
+            // bytes are compared in fixed time, case-sensitive.
+            if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(headerValue.Parameter ?? string.Empty), Encoding.UTF8.GetBytes(_bearerToken)))
             {
                 return AuthenticateResult.Success(_sucessTicket);
             }
