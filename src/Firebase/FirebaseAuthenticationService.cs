@@ -67,14 +67,14 @@ public class FirebaseAuthenticationService:IAuthenticationProviderService
                 _createdUserRecords.Add(result);
                 return UserRecordToAuthenticationUser(result);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
                 // Only an invalid-argument error whose message mentions INVALID_EMAIL becomes a
                 // bad request; every other failure is rethrown unchanged with its stack.
-                if (ex1 is FirebaseAuthException ex2 && ex2.ErrorCode == FirebaseAdmin.ErrorCode.InvalidArgument &&
-                    ex2.Message.Contains("INVALID_EMAIL", StringComparison.InvariantCultureIgnoreCase))
+                if (ex is FirebaseAuthException authException && authException.ErrorCode == FirebaseAdmin.ErrorCode.InvalidArgument &&
+                    authException.Message.Contains("INVALID_EMAIL", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    throw new BadRequestException(ErrorCodes.FirebaseUserInvalidEmail, ex2.Message, ex2);
+                    throw new BadRequestException(ErrorCodes.FirebaseUserInvalidEmail, authException.Message, authException);
                 }
 
                 throw;
@@ -90,9 +90,9 @@ public class FirebaseAuthenticationService:IAuthenticationProviderService
             UserRecord result = await FirebaseAuth.DefaultInstance.GetUserByEmailAsync(email.Email);
             return UserRecordToAuthenticationUser(result);
         }
-        catch (Exception e1)
+        catch (Exception ex)
         {
-            if (e1 is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound })
+            if (ex is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound })
                 return null;
             throw;
         }
@@ -106,9 +106,9 @@ public class FirebaseAuthenticationService:IAuthenticationProviderService
             UserRecord result = await FirebaseAuth.DefaultInstance.GetUserAsync(providerUserId);
             return UserRecordToAuthenticationUser(result);
         }
-        catch (Exception e1)
+        catch (Exception ex)
         {
-            if (e1 is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound })
+            if (ex is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound })
                 return null;
             throw;
         }
@@ -136,11 +136,11 @@ public class FirebaseAuthenticationService:IAuthenticationProviderService
         {
             await FirebaseAuth.DefaultInstance.UpdateUserAsync(userRecord);
         }
-        catch (Exception e1)
+        catch (Exception ex)
         {
-            if (e1 is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound} ex2)
+            if (ex is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound} authException)
             {
-                throw new NotFoundException(ex2.Message);
+                throw new NotFoundException(authException.Message);
             }
 
             throw;
@@ -160,11 +160,11 @@ public class FirebaseAuthenticationService:IAuthenticationProviderService
         {
             await FirebaseAuth.DefaultInstance.UpdateUserAsync(userRecord);
         }
-        catch (Exception e1)
+        catch (Exception ex)
         {
-            if (e1 is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound} ex2)
+            if (ex is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound} authException)
             {
-                throw new NotFoundException(ex2.Message);
+                throw new NotFoundException(authException.Message);
             }
 
             throw;
@@ -183,11 +183,11 @@ public class FirebaseAuthenticationService:IAuthenticationProviderService
             UserRecord? userRecord = _createdUserRecords.FirstOrDefault(i => i.Uid == providerUserId);
             if (userRecord != null) _createdUserRecords.Remove(userRecord);
         }
-        catch (Exception e1)
+        catch (Exception ex)
         {
-            if (e1 is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound} ex2)
+            if (ex is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound} authException)
             {
-                throw new NotFoundException(ex2.Message);
+                throw new NotFoundException(authException.Message);
             }
 
             throw;
@@ -207,11 +207,11 @@ public class FirebaseAuthenticationService:IAuthenticationProviderService
         {
             await FirebaseAuth.DefaultInstance.UpdateUserAsync(userRecord);
         }
-        catch (Exception e1)
+        catch (Exception ex)
         {
-            if (e1 is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound} ex2)
+            if (ex is FirebaseAuthException { AuthErrorCode: AuthErrorCode.UserNotFound} authException)
             {
-                throw new NotFoundException(ex2.Message);
+                throw new NotFoundException(authException.Message);
             }
 
             throw;

@@ -17,7 +17,7 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.Deliverect
     public class DeliverectHmacAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
     {
         private readonly string _deliverectHmacKey;
-        private readonly AuthenticationTicket _sucessTicket;
+        private readonly AuthenticationTicket _successTicket;
 
         public DeliverectHmacAuthenticationHandler(
             IOptionsMonitor<AuthenticationSchemeOptions> options,
@@ -45,7 +45,7 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.Deliverect
             };
             var identity = new ClaimsIdentity(claims, DeliverectHmacAuthenticationDefaults.Scheme);
             var principal = new ClaimsPrincipal(identity);
-            _sucessTicket = new AuthenticationTicket(principal, DeliverectHmacAuthenticationDefaults.Scheme);
+            _successTicket = new AuthenticationTicket(principal, DeliverectHmacAuthenticationDefaults.Scheme);
         }
 
         protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
@@ -70,7 +70,7 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.Deliverect
             // passed as the expected signature.
             if (HmacValidationService.IsHmacValid(Request, Encoding.UTF8.GetBytes(_deliverectHmacKey), headerValue.ToString()))
             {
-                return AuthenticateResult.Success(_sucessTicket);
+                return AuthenticateResult.Success(_successTicket);
             }
 
             return await Task.FromResult(AuthenticateResult.Fail("Invalid authentication header"));

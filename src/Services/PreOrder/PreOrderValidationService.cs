@@ -30,7 +30,7 @@ namespace Weltetor.Wildcat.Authentication.Services.PreOrder
             }
 
             var payload = Base64UrlEncoder.Decode(parts[0]);
-            var signiture = parts[1];
+            var signature = parts[1];
             var data = JsonConvert.DeserializeObject<PreOrderTokenPayload>(payload);
             
             // Exp is Unix seconds; zero or negative never validates, and Exp equal to the current
@@ -45,7 +45,7 @@ namespace Weltetor.Wildcat.Authentication.Services.PreOrder
             var hash = ComputeHash(payload, preOrderSecret);
             var encodedHash = Base64UrlEncoder.Encode(hash);
                    
-            return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(signiture), Encoding.UTF8.GetBytes(encodedHash));
+            return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(signature), Encoding.UTF8.GetBytes(encodedHash));
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.Lockers.Penguin
     public class PenguinLockersAuthenticationHandler : AuthenticationHandler<AuthenticationSchemeOptions>
     {
         private readonly string _bearerToken;
-        private readonly AuthenticationTicket _sucessTicket;
+        private readonly AuthenticationTicket _successTicket;
 
         public PenguinLockersAuthenticationHandler(
             IOptionsMonitor<AuthenticationSchemeOptions> options,
@@ -47,7 +47,7 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.Lockers.Penguin
             };
             var identity = new ClaimsIdentity(claims, PenguinLockersAuthenticationDefaults.Scheme);
             var principal = new ClaimsPrincipal(identity);
-            _sucessTicket = new AuthenticationTicket(principal, PenguinLockersAuthenticationDefaults.Scheme);
+            _successTicket = new AuthenticationTicket(principal, PenguinLockersAuthenticationDefaults.Scheme);
         }
 
         protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
@@ -73,7 +73,7 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.Lockers.Penguin
             // bytes are compared in fixed time, case-sensitive.
             if (CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(headerValue.Parameter ?? string.Empty), Encoding.UTF8.GetBytes(_bearerToken)))
             {
-                return AuthenticateResult.Success(_sucessTicket);
+                return AuthenticateResult.Success(_successTicket);
             }
 
             // Any other parameter, including a Basic credential, ends in Fail.
