@@ -40,16 +40,16 @@ namespace Weltetor.Wildcat.Authentication
                 out AuthenticationHeaderValue headerValue))
             {
                 _logger.Verbose("Invalid Authorization header");
-                context.Response.StatusCode = 401;
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
 
             // The scheme name is compared case-insensitively, so "basic" and "BASIC" are accepted
             // too.
-            if (!"Basic".Equals(headerValue.Scheme, System.StringComparison.OrdinalIgnoreCase))
+            if (!BasicAuthenticationDefaults.Scheme.Equals(headerValue.Scheme, StringComparison.OrdinalIgnoreCase))
             {
                 _logger.Verbose("Not Basic authentication header");
-                context.Response.StatusCode = 401;
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
 
@@ -58,7 +58,7 @@ namespace Weltetor.Wildcat.Authentication
             if (!userAndPass.HasValue)
             {
                 _logger.Verbose("Invalid authorization header value");
-                context.Response.StatusCode = 401;
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
 
@@ -70,7 +70,7 @@ namespace Weltetor.Wildcat.Authentication
                 !BasicAuthUser.IsValidUser(user))
             {
                 _logger.Verbose("Invalid user");
-                context.Response.StatusCode = 401;
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
 
@@ -81,7 +81,7 @@ namespace Weltetor.Wildcat.Authentication
             if (user.Id != defaultUser.Id)
             {
                 _logger.Verbose("Not default user");
-                context.Response.StatusCode = 401;
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
 

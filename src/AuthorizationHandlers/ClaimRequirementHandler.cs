@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
+using Weltetor.Wildcat.Authentication.Constants;
 using Weltetor.Wildcat.Domain.Abstractions.Services.HttpContexts;
 using Microsoft.AspNetCore.Authorization;
 using Newtonsoft.Json;
@@ -67,7 +68,7 @@ public class ClaimRequirementHandler : IAuthorizationHandler
             _logger.Verbose("Checking claim requirement: {RequirementClaim}", requirement.Claim);
 
             // A superadmin claim satisfies every claim requirement, whatever claim it names.
-            if (httpContext.DecodedToken.Claims.ContainsKey("superadmin"))
+            if (httpContext.DecodedToken.Claims.ContainsKey(Claims.Admin))
             {
                 _logger.Verbose("Succeed, user has admin claim.");
                 context.Succeed(requirement);

@@ -29,12 +29,12 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.PreOrder
         {
             if (authenticationOptions == null)
             {
-                throw new ArgumentNullException("options");
+                throw new ArgumentNullException(nameof(options));
             }
 
             if (authenticationOptions.Value == null)
             {
-                throw new ArgumentNullException("Value");
+                throw new ArgumentNullException(nameof(authenticationOptions.Value));
             }
 
             // Stays null when no PreOrderCredentials are configured; the token check then runs
@@ -65,7 +65,7 @@ namespace Weltetor.Wildcat.Authentication.AuthenticationHandler.PreOrder
                 // Name.
                 ICollection<Claim> claims = new List<Claim>()
                 {
-                    new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", PreOrderAuthenticationDefaults.Scheme),
+                    new Claim(ClaimTypes.Name, PreOrderAuthenticationDefaults.Scheme),
                 };
 
                 foreach (var item in PreOrderValidationService.GetClaims(headerValue.ToString()))

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
+using Weltetor.Wildcat.Authentication.AuthenticationHandler.PreOrder;
 using Weltetor.Wildcat.Authentication.Models;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
@@ -68,9 +69,9 @@ namespace Weltetor.Wildcat.Authentication.Services.PreOrder
             var payload = Base64UrlEncoder.Decode(parts[0]);
             var data = JsonConvert.DeserializeObject<PreOrderTokenPayload>(payload);
             return new Dictionary<string, object>() {
-                {"email", data.Email},
-                {"pin", data.Pin},
-                {"host", data.Host}
+                {PreOrderClaimTypes.Email, data.Email},
+                {PreOrderClaimTypes.Pin, data.Pin},
+                {PreOrderClaimTypes.Host, data.Host}
             };
         }
 
