@@ -66,7 +66,6 @@ public class ApiTokenAuthenticationHandler : AuthenticationHandler<Authenticatio
         var principal = new ClaimsPrincipal(identity);
         var ticket = new AuthenticationTicket(principal, Scheme.Name);
 
-        var result = AuthenticateResult.Success(ticket);
-        return result;
+        return AuthenticateResult.Success(ticket);
     }
 }

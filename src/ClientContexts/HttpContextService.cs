@@ -143,13 +143,13 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
             {
                 // The prefix check has no trailing space, so any Authorization value that merely
                 // begins with "bearer" or "basic" is classified here.
-                if (authHeader.StartsWith(bearerPrefix, System.StringComparison.OrdinalIgnoreCase))
+                if (authHeader.StartsWith(bearerPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     // Use token authentication
                     return HttpContextTypes.Token;
                 }
 
-                if (authHeader.StartsWith(basicPrefix, System.StringComparison.OrdinalIgnoreCase))
+                if (authHeader.StartsWith(basicPrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     // Use basic authentication
                     return HttpContextTypes.BasicAuth;
@@ -178,7 +178,7 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
             return _httpContextAccessor.HttpContext.Request.Method;
         }
 
-        private Microsoft.AspNetCore.Http.PathString GetHttpContextRequestPath()
+        private PathString GetHttpContextRequestPath()
         {
             if (_httpContextAccessor.HttpContext is null
                 || _httpContextAccessor.HttpContext.Request is null)
@@ -189,7 +189,7 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
             return _httpContextAccessor.HttpContext.Request.Path;
         }
 
-        private Microsoft.AspNetCore.Http.QueryString GetHttpContextRequestQueryString()
+        private QueryString GetHttpContextRequestQueryString()
         {
             if (_httpContextAccessor.HttpContext is null
                 || _httpContextAccessor.HttpContext.Request is null)
@@ -269,7 +269,7 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
                     var token = (string)_httpContextAccessor.HttpContext.Request.Headers["Authorization"];
                     // Replace removes every "bearer " anywhere in the value, ignoring case, not
                     // just the leading scheme.
-                    token = token.Replace(bearerPrefix, string.Empty, System.StringComparison.OrdinalIgnoreCase);
+                    token = token.Replace(bearerPrefix, string.Empty, StringComparison.OrdinalIgnoreCase);
                     return await _authenticationProviderService.DecodeTokenAsync(token, cancellationToken);
             }
 
@@ -281,7 +281,7 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
             // A missing or non-GUID Access-Token yields null instead of a lookup. Unknown and
             // disabled tokens are returned as the service gives them, because nothing here rejects
             // them.
-            var isTokenValidGuid = System.Guid.TryParse((string)_httpContextAccessor.HttpContext.Request.Headers["Access-Token"], out var accessToken);
+            var isTokenValidGuid = Guid.TryParse((string)_httpContextAccessor.HttpContext.Request.Headers["Access-Token"], out var accessToken);
             if (isTokenValidGuid)
             {
                 return await _apiTokenService.GetApiTokenAsync(accessToken, cancellationToken);
@@ -294,7 +294,7 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
         {
             // This await has no effect; the method finishes synchronously until the user lookup
             // below.
-            await System.Threading.Tasks.Task.CompletedTask;
+            await Task.CompletedTask;
 
             var headerValue = AuthenticationHeaderValue.TryParse((string)_httpContextAccessor.HttpContext.Request.Headers["Authorization"], out var parsedValue)
                 ? parsedValue
@@ -313,8 +313,7 @@ namespace Weltetor.Wildcat.Authentication.ClientContexts
 
             // The user is returned without the validity check the Basic handler applies, so
             // callers may receive a user that authentication would reject.
-            var basicAuthUser = await _basicAuthenticationService.GetUserAsync(userAndPass.Value.Key, userAndPass.Value.Value, cancellationToken);
-            return basicAuthUser;
+            return await _basicAuthenticationService.GetUserAsync(userAndPass.Value.Key, userAndPass.Value.Value, cancellationToken);
         }
 
         #endregion

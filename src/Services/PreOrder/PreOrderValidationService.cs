@@ -82,8 +82,7 @@ namespace Weltetor.Wildcat.Authentication.Services.PreOrder
             var messageBytes = encoding.GetBytes(payload);
             using (var cryptographer = new HMACSHA256(keyBytes))
             {
-                var bytes = cryptographer.ComputeHash(messageBytes);
-                return bytes;
+                return cryptographer.ComputeHash(messageBytes);
             }
         }
     }
